@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace TelriNia.Xrm.Common
+{
+    [DataContract]
+    public abstract class DrariVan : POExtension
+    {
+    }
+}
