@@ -9,10 +9,10 @@ namespace Crm
 {
     public class PluginHost : IServiceProvider, IOrganizationServiceFactory
     {
-        readonly Organization _organization;
+        readonly IOrganizationService _organization;
         RemoteExecutionContext _context;
 
-        public PluginHost(Organization organization)
+        public PluginHost(IOrganizationService organization)
         {
             _organization = organization;
         }
