@@ -303,8 +303,11 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
 
         private string GetConfigSampleString()
         {
-            string str = "<configuration><entity name=\"account\" subjectAttribute=\"name\" regardingAttribute=\"regardingobjectid\" bodyAttribute=\"description\" includeNotes=\"true\"><attributes><attribute label=\"Main Phone\" name=\"telephone1\" /><attribute label=\"Email\" name=\"emailaddress1\" /></attributes></entity><entity name=\"activitypointer\" subjectAttribute=\"subject\" regardingAttribute=\"regardingobjectid\" bodyAttribute=\"description\" includeNotes=\"false\"><attributes><attribute label=\"Today\" name=\"actualstart\" /><attribute label=\"Stooge\" name=\"createdby\" /></attributes></entity></configuration>"
-                +   "<configuration><entity name=\"knowledgearticle\" subjectAttribute=\"title\" regardingAttribute=\"regardingobjectid\" bodyAttribute=\"content\" includeNotes=\"false\"><attributes><attribute label=\"Today\" name=\"actualstart\" /><attribute label=\"Stooge\" name=\"createdby\" /></attributes></entity></configuration>";
+            string str = "<Entities>"
+                +   "<account><SubjectAttribute>name</SubjectAttribute><RegardingAttribute>regardingobjectid</RegardingAttribute><BodyAttribute>description</BodyAttribute><IncludeNotes>true</IncludeNotes><Attributes><Attribute Label=\"Main Phone\">telephone1</Attribute><Attribute Label=\"Email\">emailaddress1</Attribute></Attributes></account>"
+                +   "<activitypointer><SubjectAttribute>subject</SubjectAttribute><RegardingAttribute>regardingobjectid</RegardingAttribute><BodyAttribute>description</BodyAttribute><IncludeNotes>false</IncludeNotes><Attributes><Attribute Label=\"Today\">actualstart</Attribute><Attribute Label=\"Stooge\">createdby</Attribute></Attributes></activitypointer>"
+                +   "<knowledgearticle><SubjectAttribute>title</SubjectAttribute><RegardingAttribute>regardingobjectid</RegardingAttribute><BodyAttribute>content</BodyAttribute><IncludeNotes>false</IncludeNotes><Attributes><Attribute Label=\"Today\">actualstart</Attribute><Attribute Label=\"Stooge\">createdby</Attribute></Attributes></knowledgearticle>"
+                +   "</Entities>";
 
             return str;
         }
@@ -424,7 +427,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
 
             Entity newRPSetting = new Entity("po_setting");
             newRPSetting["po_name"] = "ReadingPaneConfig";
-            newRPSetting["po_value"] = getViewConfigList(saveConfig.Pane);
+            newRPSetting["po_value"] = ReadingPaneService.StringifyConfig(saveConfig.Pane);
             Guid id = orgService.Create(newRPSetting);
 
             _success = true;
