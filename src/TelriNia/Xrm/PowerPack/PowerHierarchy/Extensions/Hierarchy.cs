@@ -102,11 +102,10 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                     // empty for a valid request.
                     errorMsg += "PowerHierarchy ";
 
-                    // Substring(13) keeps the last character of the 14-character prefix. For
-                    // example, "PowerHierarchyabc|account" gives ["yabc", "account"]. Input
+                    // For example, "PowerHierarchyabc|account" gives ["abc", "account"]. Input
                     // without a '|' throws IndexOutOfRangeException below and ends in the general
                     // catch.
-                    string[] strParamsArray = strParams.Substring(13).ToString().Split('|');
+                    string[] strParamsArray = strParams.Substring("PowerHierarchy".Length).ToString().Split('|');
 
                     powerHierarchy = pwr_hierarchy.GeneratePowerHierarchy(strParamsArray[0], strParamsArray[1]);
                 }

@@ -230,10 +230,11 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                 for (int i = 0; i < results.Entities.Count; i++)
                 {
                     Entity entity = results.Entities[i];
-                    relationShipName = entity["ah1.PrimaryAttribute"].ToString();
-                    recordtype = entity["ah1.SchemaName"].ToString();
-                    nextschemaname = ((EntityReference)entity["bb.referencedattribute"]).Name;
-                    recordid = ((EntityReference)entity["bb.referencedattribute"]).Id.ToString();
+                    relationShipName = entity["PrimaryAttribute"].ToString();
+                    recordtype = entity["SchemaName"].ToString();
+                    EntityReference referenced = (EntityReference)((AliasedValue)entity["bb.referencedattribute"]).Value;
+                    nextschemaname = referenced.Name;
+                    recordid = referenced.Id.ToString();
 
 
 

@@ -1,0 +1,42 @@
+using System.Linq;
+using TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions;
+using Xunit;
+
+namespace TelriNia.Xrm.PowerPack.Tests
+{
+    public class HierarchyTests
+    {
+        [Fact]
+        public void PluginRefusesWithoutRegistration()
+        {
+            var result = Org.Sample().Run("Hierarchy", "PowerHierarchy" + Org.ChildCase + "|incident");
+
+            Assert.False(result.GetProperty("Success").GetBoolean());
+            Assert.Equal("There is no current registration for PowerHierarchy.", result.GetProperty("ErrorMsg").GetString());
+        }
+
+        [Fact]
+        public void TreeIsRootedAtTheParentWithStartPointArticleAndRelationship()
+        {
+            var tree = new PowerHierarchyGenerator(Org.Sample().Service).GeneratePowerHierarchy(Org.ChildCase, "incident");
+
+            Assert.Equal(Org.RootCase, tree.ID);
+            Assert.Equal("Printer fleet", tree.DisplayName);
+            Assert.False(tree.IsStartPoint);
+            var child = Assert.Single(tree.SubHierarchies, n => n.ID == Org.ChildCase);
+            Assert.True(child.IsStartPoint);
+            var article = Assert.Single(tree.SubHierarchies, n => n.IsPrimary);
+            Assert.Equal("Printer FAQ", article.DisplayName);
+            Assert.Equal("relationship_relatedcase", Assert.Single(child.SubHierarchies).TypeName);
+        }
+
+        [Fact]
+        public void EmptyIdOrTypeBuildsNothing()
+        {
+            var generator = new PowerHierarchyGenerator(Org.Sample().Service);
+
+            Assert.Null(generator.GeneratePowerHierarchy("", "incident"));
+            Assert.Null(generator.GeneratePowerHierarchy(Org.ChildCase, null));
+        }
+    }
+}
