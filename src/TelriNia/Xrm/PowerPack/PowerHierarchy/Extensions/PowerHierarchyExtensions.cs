@@ -86,11 +86,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
     [System.Runtime.Serialization.DataContract()]
     public class PowerHierarchyCleanupExtension : CleanupExtensionBase
     {
-        /// <summary>
-        /// The same assembly name appears twice, so it gets two search results that share one id;
-        /// with "Delete", that id is deleted twice.
-        /// </summary>
-        static readonly string[] strPlugins = { "POHierarchySupportPlugins", "POHierarchySupportPlugins" };
+        static readonly string[] strPlugins = { "POHierarchySupportPlugins" };
         static readonly string[] strWebResources = { "new_POHierarchySolution.js", "new_POHierarchySolution.png" };
 
         public PowerHierarchyCleanupExtension() : base(strPlugins, strWebResources)
