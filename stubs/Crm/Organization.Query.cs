@@ -40,10 +40,10 @@ namespace Crm
                 }
 
             IEnumerable<KeyValuePair<Entity, Entity>> ordered = rows;
+            var comparer = Comparer<object>.Create(Compare);
             foreach (var order in query.Orders)
             {
                 Func<KeyValuePair<Entity, Entity>, object> key = r => Value(r.Key, order.AttributeName);
-                var comparer = Comparer<object>.Create(Compare);
                 ordered = ordered is IOrderedEnumerable<KeyValuePair<Entity, Entity>> sorted
                     ? (order.OrderType == OrderType.Descending ? sorted.ThenByDescending(key, comparer) : sorted.ThenBy(key, comparer))
                     : (order.OrderType == OrderType.Descending ? ordered.OrderByDescending(key, comparer) : ordered.OrderBy(key, comparer));
@@ -72,24 +72,17 @@ namespace Crm
             IEnumerable<List<KeyValuePair<string, object>>> rows = new[] { new List<KeyValuePair<string, object>>() };
             foreach (var link in links)
             {
-                var joined = new List<List<KeyValuePair<string, object>>>();
-                var matches = Records(link.LinkToEntityName).Where(r =>
-                    Same(Value(parent, link.LinkFromAttributeName), Value(r, link.LinkToAttributeName)) && Matches(r, link.LinkCriteria)).ToList();
-                foreach (var row in rows)
-                {
-                    int before = joined.Count;
-                    foreach (var match in matches)
-                        foreach (var nested in Join(match, link.LinkEntities))
-                        {
-                            var columns = match.Attributes.Where(a => link.Columns.AllColumns || link.Columns.Columns.Contains(a.Key))
-                                .Select(a => new KeyValuePair<string, object>((link.EntityAlias ?? link.LinkToEntityName) + "." + a.Key,
-                                    new AliasedValue(link.LinkToEntityName, a.Key, a.Value)));
-                            joined.Add(row.Concat(columns).Concat(nested).ToList());
-                        }
-                    if (joined.Count == before && link.JoinOperator == JoinOperator.LeftOuter)
-                        joined.Add(row);
-                }
-                rows = joined;
+                var linked = Records(link.LinkToEntityName)
+                    .Where(r => Same(Value(parent, link.LinkFromAttributeName), Value(r, link.LinkToAttributeName)) && Matches(r, link.LinkCriteria))
+                    .SelectMany(match => Join(match, link.LinkEntities).Select(nested => match.Attributes
+                        .Where(a => link.Columns.AllColumns || link.Columns.Columns.Contains(a.Key))
+                        .Select(a => new KeyValuePair<string, object>((link.EntityAlias ?? link.LinkToEntityName) + "." + a.Key,
+                            new AliasedValue(link.LinkToEntityName, a.Key, a.Value)))
+                        .Concat(nested)))
+                    .ToList();
+                if (linked.Count == 0 && link.JoinOperator == JoinOperator.LeftOuter)
+                    continue;
+                rows = rows.SelectMany(row => linked.Select(columns => row.Concat(columns).ToList())).ToList();
             }
             return rows;
         }
