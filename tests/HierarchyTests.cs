@@ -16,6 +16,22 @@ namespace TelriNia.Xrm.PowerPack.Tests
         }
 
         [Fact]
+        public void PluginRefusesAStoredKeyItCannotConfirm()
+        {
+            var org = Org.Sample();
+            var setting = new Microsoft.Xrm.Sdk.Entity("poregsettings");
+            setting["poregsettingname"] = "licensekey";
+            setting["poregsettingdefaultvalue"] = "abc";
+            org.Service.Create(setting);
+
+            var result = org.Run("Hierarchy", "PowerHierarchy" + Org.ChildCase + "|incident");
+
+            Assert.False(result.GetProperty("Success").GetBoolean());
+            Assert.Equal("The licence key for PowerHierarchy can't be confirmed.", result.GetProperty("ErrorMsg").GetString());
+            Assert.Equal(System.Text.Json.JsonValueKind.Null, result.GetProperty("powerHierarchy").ValueKind);
+        }
+
+        [Fact]
         public void TreeIsRootedAtTheParentWithStartPointArticleAndRelationship()
         {
             var tree = new PowerHierarchyGenerator(Org.Sample().Service).GeneratePowerHierarchy(Org.ChildCase, "incident");

@@ -29,6 +29,8 @@ namespace TelriNia.Xrm.PowerPack.Registration
         {
             if (string.IsNullOrEmpty(new LicenseKeyStatus(configEntityInfo, product, pvdr)._key))
                 throw new NoCurrentRegistrationException("There is no current registration for " + product + ".");
+            // A key is confirmed by the maker's registration service, which this project doesn't hold.
+            throw new NoCurrentRegistrationException("The licence key for " + product + " can't be confirmed.");
         }
     }
 }
