@@ -57,7 +57,9 @@ namespace TelriNia.Xrm.PowerPack.Tests
                 new[] { "SubjectAttribute", "RegardingAttribute", "BodyAttribute" }.Select(p => entities[0].GetProperty(p).GetString()));
             Assert.True(entities[0].GetProperty("IncludeNotes").GetBoolean());
             Assert.Equal(new[] { "prioritycode" }, Names(entities[0].GetProperty("Attributes"), "Name"));
+            Assert.Equal(new[] { "Priority" }, Names(entities[0].GetProperty("Attributes"), "Label"));
             Assert.Equal("name", entities[1].GetProperty("SubjectAttribute").GetString());
+            Assert.Equal(JsonValueKind.Null, entities[1].GetProperty("RegardingAttribute").ValueKind);
             Assert.False(entities[1].GetProperty("IncludeNotes").GetBoolean());
             Assert.Empty(entities[1].GetProperty("Attributes").EnumerateArray());
         }
