@@ -41,7 +41,7 @@ namespace TelriNia.Xrm.PowerPack.Tests
         }
 
         [Fact]
-        public void FailuresAndSkippedNotes()
+        public void FailuresSkippedNotesAndNoAttributeList()
         {
             var org = Org.Sample();
             string missing = "6a3c0a8e-0000-0000-0000-0000000000ff";
@@ -59,6 +59,10 @@ namespace TelriNia.Xrm.PowerPack.Tests
             Assert.True(result.GetProperty("Success").GetBoolean());
             Assert.IsType<RetrieveRequest>(Assert.Single(((ExecuteMultipleRequest)Assert.Single(org.Requests)).Requests));
             Assert.Empty(result.GetProperty("Record").GetProperty("Notes").EnumerateArray());
+
+            result = org.Run("ReadingPaneExtension", "{\"EntityId\":\"" + Org.ChildCase + "\",\"ConfigEntity\":{\"EntityName\":\"incident\",\"SubjectAttribute\":\"title\"}}");
+            Assert.True(result.GetProperty("Success").GetBoolean());
+            Assert.Empty(result.GetProperty("Record").GetProperty("Labels").EnumerateArray());
         }
 
         [Fact]

@@ -132,7 +132,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
 
             // OrderBy is stable, so attributes with equal DisplayOrder keep their configured
             // order. ParseConfig never sets DisplayOrder, so parsed configs come out in XML order.
-            foreach (var attribute in entityConfig.Attributes.OrderBy(c => c.DisplayOrder))
+            foreach (var attribute in (entityConfig.Attributes ?? new List<ConfigAttribute>()).OrderBy(c => c.DisplayOrder))
             {
                 if (!string.IsNullOrWhiteSpace(attribute.Name) && entity.Contains(attribute.Name))
                 {
