@@ -26,7 +26,10 @@ namespace TelriNia.Xrm.PowerPack.Tests
         {
             var org = Org.Sample();
 
-            Assert.True(org.Run("PowerHierarchyCleanupExtension", "Delete").GetProperty("Success").GetBoolean());
+            var result = org.Run("PowerHierarchyCleanupExtension", "Delete");
+
+            Assert.True(result.GetProperty("Success").GetBoolean());
+            Assert.False(result.GetProperty("AnyExist").GetBoolean());
 
             Assert.False(org.Exists("sdkmessageprocessingstep", Step));
             Assert.False(org.Exists("pluginassembly", Assembly));

@@ -76,8 +76,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
             }
             //Report success flag. Exceptions will surface to the client.
             Success = true;
-            // The JSON is built after any delete, so AnyExist reflects the cached search taken
-            // before deletion, not what remains afterwards.
+            // The JSON is built after any delete, so AnyExist reflects what remains afterwards.
             return this.ToJSONString();
         }
     }
@@ -198,6 +197,8 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                     m_svc.Delete(m_strEntityName, sr.Id);
                 }
             }
+            // The next check searches again, so it reports what is left after the deletes.
+            m_asrComponents = null;
         }
 
         //CheckForComponents
