@@ -161,16 +161,33 @@ namespace Crm
                 var entity = new EntityMetadata { LogicalName = (string)element.Attribute("entity"), DisplayName = ReadLabel(element) };
                 SetProperty(entity, "IsValidForAdvancedFind", (bool?)element.Attribute("advancedfind") ?? false);
                 if (query.AttributeQuery != null)
-                    SetProperty(entity, "Attributes", element.Elements("attribute").Select(a => new AttributeMetadata
+                    SetProperty(entity, "Attributes", element.Elements("attribute").Select(a => Select(new AttributeMetadata
                     {
                         LogicalName = (string)a.Attribute("name"),
                         DisplayName = ReadLabel(a),
                         IsValidForAdvancedFind = new BooleanManagedProperty((bool?)a.Attribute("advancedfind") ?? false)
-                    }).ToArray());
+                    }, query.AttributeQuery.Properties)).ToArray());
                 if (query.Criteria == null || Matches(entity, query.Criteria))
-                    result.Add(entity);
+                    result.Add(Select(entity, query.Properties));
             }
             return result;
+        }
+
+        /// <summary>Keeps only the asked properties; a name that the metadata type lacks is refused.</summary>
+        static T Select<T>(T metadata, MetadataPropertiesExpression properties)
+        {
+            if (properties == null || properties.AllProperties)
+                return metadata;
+            string unknown = properties.PropertyNames.FirstOrDefault(name => typeof(T).GetProperty(name) == null);
+            if (unknown != null)
+            {
+                string message = "'" + unknown + "' is not a property of " + typeof(T).Name;
+                throw new FaultException<OrganizationServiceFault>(new OrganizationServiceFault { Message = message }, new FaultReason(message));
+            }
+            foreach (string name in new[] { "LogicalName", "DisplayName", "IsValidForAdvancedFind", "Attributes" })
+                if (!properties.PropertyNames.Contains(name))
+                    typeof(T).GetProperty(name)?.SetValue(metadata, null);
+            return metadata;
         }
 
         /// <summary>Metadata properties the server sets itself have no public setter.</summary>

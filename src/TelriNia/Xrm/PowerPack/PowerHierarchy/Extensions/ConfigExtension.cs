@@ -362,13 +362,14 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
             entityProperties.PropertyNames.AddRange(new string[] { "LogicalName", "DisplayName", "Attributes", "IsValidForAdvancedFind" });
 
             MetadataPropertiesExpression attProperties = new MetadataPropertiesExpression { AllProperties = false };
-            attProperties.PropertyNames.AddRange(new string[] { "LogicalName", "DisplayName" });
+            attProperties.PropertyNames.AddRange(new string[] { "LogicalName", "DisplayName", "IsValidForAdvancedFind" });
 
-            AttributeQueryExpression attQuery = new AttributeQueryExpression() { Properties = entityProperties };
+            AttributeQueryExpression attQuery = new AttributeQueryExpression() { Properties = attProperties };
 
             EntityQueryExpression entityQueryExpression = new EntityQueryExpression()
             {
                 Criteria = entityFilter,
+                Properties = entityProperties,
                 AttributeQuery = attQuery
             };
 
