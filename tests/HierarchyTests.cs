@@ -1,4 +1,5 @@
 using System.Linq;
+using Microsoft.Xrm.Sdk;
 using TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions;
 using Xunit;
 
@@ -41,9 +42,40 @@ namespace TelriNia.Xrm.PowerPack.Tests
             Assert.False(tree.IsStartPoint);
             var child = Assert.Single(tree.SubHierarchies, n => n.ID == Org.ChildCase);
             Assert.True(child.IsStartPoint);
+            Assert.Equal("Printer jams", child.DisplayName);
             var article = Assert.Single(tree.SubHierarchies, n => n.IsPrimary);
             Assert.Equal("Printer FAQ", article.DisplayName);
             Assert.Equal("relationship_relatedcase", Assert.Single(child.SubHierarchies).TypeName);
+        }
+
+        [Fact]
+        public void ProductStartAndOptionCaseTypeBuildATree()
+        {
+            var org = Org.Sample();
+            string product = org.Service.Create(new Entity("product")).ToString();
+            var productTree = new PowerHierarchyGenerator(org.Service).GeneratePowerHierarchy(product, "product");
+            Assert.Equal("relationship_relatedcase", Assert.Single(productTree.SubHierarchies).TypeName);
+
+            var incident = new Entity("incident");
+            incident["title"] = "Toner low";
+            incident["casetypecode"] = new OptionSetValue(1);
+            var caseTree = new PowerHierarchyGenerator(org.Service).GeneratePowerHierarchy(org.Service.Create(incident).ToString(), "incident");
+            Assert.Equal("Toner low", caseTree.DisplayName);
+            Assert.DoesNotContain(caseTree.SubHierarchies, n => n.IsPrimary);
+        }
+
+        [Fact]
+        public void ArticleRowsAreNamedAfterTheLinkedRecord()
+        {
+            var org = Org.Sample();
+            var annotation = new Entity("entity_annotation");
+            annotation["logicalblockid"] = "incident";
+            annotation["objecttypecode"] = 1;
+            org.Service.Create(annotation);
+
+            var tree = new PowerHierarchyGenerator(org.Service).GeneratePowerHierarchy(Org.ChildCase, "incident");
+
+            Assert.Equal("Printer jams", Assert.Single(tree.SubHierarchies, n => n.TypeName == "knowledgearticle" && !n.IsPrimary).DisplayName);
         }
 
         [Fact]

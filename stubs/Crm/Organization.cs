@@ -59,9 +59,13 @@ namespace Crm
             var record = Records(entityName).FirstOrDefault(r => r.Id == id);
             if (record != null)
                 return record;
-            string message = entityName + " With Id = " + id + " Does Not Exist";
-            throw new FaultException<OrganizationServiceFault>(
-                new OrganizationServiceFault { ErrorCode = unchecked((int)0x80040217), Message = message }, new FaultReason(message));
+            throw Fault(entityName + " With Id = " + id + " Does Not Exist", unchecked((int)0x80040217));
+        }
+
+        static FaultException<OrganizationServiceFault> Fault(string message, int errorCode = 0)
+        {
+            return new FaultException<OrganizationServiceFault>(
+                new OrganizationServiceFault { ErrorCode = errorCode, Message = message }, new FaultReason(message));
         }
 
         public Guid Create(Entity entity)
@@ -80,6 +84,8 @@ namespace Crm
 
         public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet)
         {
+            if (columnSet.Columns.Contains(""))
+                throw Fault(entityName + " has no attribute with an empty name");
             return Project(Find(entityName, id), columnSet);
         }
 
@@ -180,10 +186,7 @@ namespace Crm
                 return metadata;
             string unknown = properties.PropertyNames.FirstOrDefault(name => typeof(T).GetProperty(name) == null);
             if (unknown != null)
-            {
-                string message = "'" + unknown + "' is not a property of " + typeof(T).Name;
-                throw new FaultException<OrganizationServiceFault>(new OrganizationServiceFault { Message = message }, new FaultReason(message));
-            }
+                throw Fault("'" + unknown + "' is not a property of " + typeof(T).Name);
             foreach (string name in new[] { "LogicalName", "DisplayName", "IsValidForAdvancedFind", "Attributes" })
                 if (!properties.PropertyNames.Contains(name))
                     typeof(T).GetProperty(name)?.SetValue(metadata, null);

@@ -95,12 +95,13 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
             rt[1] = type;
             Entity parentEntity = new Entity();
             Microsoft.Xrm.Sdk.Query.ColumnSet parentcs = new Microsoft.Xrm.Sdk.Query.ColumnSet();
-            // Only incident and knowledgearticle have a parent column here. For any other type the
-            // name stays empty, and the ColumnSet is built from an empty name.
+            // Only incident and knowledgearticle have a parent column here. Any other type has no
+            // parent to climb to, so the record is its own top.
             string parent = string.Empty;
             // Get the Parent record of the record we just retrieved
             if (type == "incident") parent = "parentcaseid";
             else if (type == "knowledgearticle") parent = "parentarticlecontentid";
+            else return rt;
             parentcs = new ColumnSet(parent);
             parentEntity = service.Retrieve(type, new Guid(pid), parentcs);
             // Contains is false when the parent lookup is empty, and that ends the climb.
@@ -629,22 +630,21 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                     }
                 }
 
-                // casetypecode is read for every type except "knowledgearticle", and it is always
-                // retrieved from the incident table, using this record's id.
-                if (typeName != "knowledgearticle")
+                // casetypecode is read only for an incident, from the incident table.
+                if (typeName == "incident")
                 {
                     Entity incident = new Entity();
                     Guid incidentguid = new System.Guid(incidentid);
                     string[] incidentcolumns = new string[] { "casetypecode" };
                     mycs = new Microsoft.Xrm.Sdk.Query.ColumnSet(incidentcolumns);
                     incident = service.Retrieve("incident", incidentguid, mycs);
-                    if (incident.Contains("casetypecode"))
+                    if (incident.Contains("casetypecode") && incident["casetypecode"] is EntityReference)
                     {
                         primaryid = ((EntityReference)incident["casetypecode"]).Id.ToString();
                         currentname = ((EntityReference)incident["casetypecode"]).Name;
                         // When set, this ID marks which child is the primary record. It stays
-                        // Guid.Empty when the case has no case type, and then nothing is flagged
-                        // primary.
+                        // Guid.Empty when the case type is empty or an option-set value, and then
+                        // nothing is flagged primary.
                         primaryrecordid = new Guid(primaryid);
                     }
                 }
@@ -688,10 +688,10 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                         Entity entity = results.Entities[i];
                         Guid entityid = entity.Id;
 
-                        // Get Display Name for logicalname attribute
-                        if (entity.Contains("title"))
+                        // Get Display Name of the linked record
+                        if (entity.Contains("primaryentityattribute"))
                         {
-                            newhierarchy.DisplayName = entity["title"].ToString();
+                            newhierarchy.DisplayName = ((EntityReference)entity["primaryentityattribute"]).Name;
                         }
                         newhierarchy.ID = entityid.ToString();
                         // Every row of this query is treated as a knowledge article, whatever its
@@ -767,10 +767,10 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                             PowerHierarchy newhierarchy = new PowerHierarchy();
                             Entity entity = results.Entities[i];
                             Guid entityid = entity.Id;
-                            // Get Display Name for logicalname attribute 
-                            if (entity.Contains("title"))
+                            // Get Display Name of the linked record
+                            if (entity.Contains("primaryentityattribute"))
                             {
-                                newhierarchy.DisplayName = entity["title"].ToString();
+                                newhierarchy.DisplayName = ((EntityReference)entity["primaryentityattribute"]).Name;
                             }
                             newhierarchy.ID = entityid.ToString();
 
