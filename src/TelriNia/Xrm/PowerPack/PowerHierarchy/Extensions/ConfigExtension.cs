@@ -14,6 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
+using System.Security;
 using System.Security.Cryptography;
 using System.ServiceModel;
 using System.Text;
@@ -531,10 +532,10 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
 
             foreach (ConfigEntity entity in configEntities)
             {
-                cfgValue += $"<entity name=\"{entity.EntityName}\"";
-                cfgValue += $" subjectAttribute=\"{entity.SubjectAttribute}\"";
-                cfgValue += $" regardingAttribute=\"{entity.RegardingAttribute}\"";
-                cfgValue += $" bodyAttribute=\"{entity.BodyAttribute}\"";
+                cfgValue += $"<entity name=\"{SecurityElement.Escape(entity.EntityName)}\"";
+                cfgValue += $" subjectAttribute=\"{SecurityElement.Escape(entity.SubjectAttribute)}\"";
+                cfgValue += $" regardingAttribute=\"{SecurityElement.Escape(entity.RegardingAttribute)}\"";
+                cfgValue += $" bodyAttribute=\"{SecurityElement.Escape(entity.BodyAttribute)}\"";
 
                 if (entity.IncludeNotes)
                 {
@@ -548,15 +549,15 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                     cfgValue += "<attributes>";
                     foreach (ConfigAttribute atMeta in entity.Attributes)
                     {
-                        cfgValue += $"<attribute label=\"{atMeta.Label}\"";
-                        cfgValue += $" name=\"{atMeta.Name}\" />";
+                        cfgValue += $"<attribute label=\"{SecurityElement.Escape(atMeta.Label)}\"";
+                        cfgValue += $" name=\"{SecurityElement.Escape(atMeta.Name)}\" />";
                     }
                     cfgValue += "</attributes>";
                 }
                 else
-                    cfgValue += "<attributes /></entity>";
+                    cfgValue += "<attributes />";
 
-                cfgValue += $"</entity>{entity.EntityName}\"";
+                cfgValue += "</entity>";
             }
 
             cfgValue += "</configuration>";
