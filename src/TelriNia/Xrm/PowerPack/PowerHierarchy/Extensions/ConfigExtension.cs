@@ -22,7 +22,7 @@ using System.Text;
 namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
 {
     [System.Runtime.Serialization.DataContract]
-    public class ConfigExtension : DrariVan
+    public class ConfigExtension : POExtension
     {
         List<ConfigEntity> _readingPaneEntityList;
         List<EntityMetadata> _entities;

@@ -8,10 +8,10 @@ using TelriNia.Xrm.PowerPack.Registration;
 namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
 {
     //------------------------------------------------------------------------------------------------------------------
-    // This is the main class for the extension, which serves as the entry point. It extends DrariVan.
+    // This is the main class for the extension, which serves as the entry point. It extends POExtension.
     // Its data members are serialized and returned to the web page.
     //------------------------------------------------------------------------------------------------------------------
-    public class Hierarchy : DrariVan
+    public class Hierarchy : POExtension
     {
         // Data returned to the web page.
         private bool success = false;

@@ -10,7 +10,7 @@ using TelriNia.Xrm.Common;
  
 namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
 {
-    public class ReadingPaneExtension : DrariVan
+    public class ReadingPaneExtension : POExtension
     {
         public ReadingPaneExtension()
         {

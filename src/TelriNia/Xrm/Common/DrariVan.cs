@@ -1,9 +1,0 @@
-using System.Runtime.Serialization;
-
-namespace TelriNia.Xrm.Common
-{
-    [DataContract]
-    public abstract class DrariVan : POExtension
-    {
-    }
-}
