@@ -126,8 +126,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
 
             if (!string.IsNullOrWhiteSpace(entityConfig.BodyAttribute) && entity.Contains(entityConfig.BodyAttribute))
             {
-                var body = GetValue(entity[entityConfig.BodyAttribute], entityConfig.BodyAttribute, entity);
-                record.Body = body;
+                record.Body = GetValue(entity[entityConfig.BodyAttribute], entityConfig.BodyAttribute, entity);
             }
 
             // OrderBy is stable, so attributes with equal DisplayOrder keep their configured
@@ -239,7 +238,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
                 var reg = ((EntityReference)value);
                 id = reg.Id;
                 typeName = reg.LogicalName;
-                name = ((EntityReference)value).Name;
+                name = reg.Name;
             }
             else
             {

@@ -177,7 +177,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
         private void ExpandTree(IServiceProvider prov)
         {
             IOrganizationServiceFactory f = (IOrganizationServiceFactory)prov.GetService(typeof(IOrganizationServiceFactory));
-            IOrganizationService orgService = (IOrganizationService)f.CreateOrganizationService(null);
+            IOrganizationService orgService = f.CreateOrganizationService(null);
 
             QueryExpression qe = new QueryExpression
             {
@@ -232,7 +232,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                     Entity e = new Entity("po_setting");
                     e["po_name"] = "ReadingPaneConfig";
                     e["po_value"] = GetConfigSampleString();
-                    Guid id = orgService.Create(e);
+                    orgService.Create(e);
                 }
                 if (!hasDisplayServiceOnTop)
                 {
@@ -250,7 +250,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
         private void GetReadingPaneConfig(IServiceProvider prov)
         {
             IOrganizationServiceFactory f = (IOrganizationServiceFactory)prov.GetService(typeof(IOrganizationServiceFactory));
-            IOrganizationService orgService = (IOrganizationService)f.CreateOrganizationService(null);
+            IOrganizationService orgService = f.CreateOrganizationService(null);
 
             QueryExpression qe = new QueryExpression
             {
@@ -316,7 +316,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
         private void GetEntities(IServiceProvider prov)
         {
             IOrganizationServiceFactory f = (IOrganizationServiceFactory)prov.GetService(typeof(IOrganizationServiceFactory));
-            IOrganizationService orgService = (IOrganizationService)f.CreateOrganizationService(null);
+            IOrganizationService orgService = f.CreateOrganizationService(null);
 
             List<EntityMetadata> entityMetadataList = new List<EntityMetadata>();
             MetadataFilterExpression entityFilter = new MetadataFilterExpression(LogicalOperator.And);
@@ -354,7 +354,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
         private void GetAttributes(IServiceProvider prov, string strEntity)
         {
             IOrganizationServiceFactory f = (IOrganizationServiceFactory)prov.GetService(typeof(IOrganizationServiceFactory));
-            IOrganizationService orgService = (IOrganizationService)f.CreateOrganizationService(null);
+            IOrganizationService orgService = f.CreateOrganizationService(null);
 
             MetadataFilterExpression entityFilter = new MetadataFilterExpression(LogicalOperator.And);
             entityFilter.Conditions.Add(new MetadataConditionExpression("LogicalName", MetadataConditionOperator.Equals, strEntity));
@@ -407,7 +407,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
         private void SaveView(IServiceProvider prov, string xmlImport)
         {
             IOrganizationServiceFactory f = (IOrganizationServiceFactory)prov.GetService(typeof(IOrganizationServiceFactory));
-            IOrganizationService orgService = (IOrganizationService)f.CreateOrganizationService(null);
+            IOrganizationService orgService = f.CreateOrganizationService(null);
 
             ConfigSave saveConfig = ParseConfig(xmlImport);
 
@@ -430,7 +430,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
             Entity newRPSetting = new Entity("po_setting");
             newRPSetting["po_name"] = "ReadingPaneConfig";
             newRPSetting["po_value"] = ReadingPaneService.StringifyConfig(saveConfig.Pane);
-            Guid id = orgService.Create(newRPSetting);
+            orgService.Create(newRPSetting);
 
             _success = true;
         }
@@ -438,7 +438,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
         private void ToggleToolbar(IServiceProvider prov, string show)
         {
             IOrganizationServiceFactory f = (IOrganizationServiceFactory)prov.GetService(typeof(IOrganizationServiceFactory));
-            IOrganizationService orgService = (IOrganizationService)f.CreateOrganizationService(null);
+            IOrganizationService orgService = f.CreateOrganizationService(null);
 
             QueryExpression qe = new QueryExpression
             {
@@ -458,7 +458,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
             Entity newRPSetting = new Entity("po_setting");
             newRPSetting["po_name"] = "DisplayServiceOnTop";
             newRPSetting["po_value"] = show;
-            Guid id = orgService.Create(newRPSetting);
+            orgService.Create(newRPSetting);
 
             _success = true;
         }
@@ -466,7 +466,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
         private void GetToolbarSetting(IServiceProvider prov)
         {
             IOrganizationServiceFactory f = (IOrganizationServiceFactory)prov.GetService(typeof(IOrganizationServiceFactory));
-            IOrganizationService orgService = (IOrganizationService)f.CreateOrganizationService(null);
+            IOrganizationService orgService = f.CreateOrganizationService(null);
 
             QueryExpression qe = new QueryExpression
             {
@@ -503,7 +503,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
             Entity newRPSetting = new Entity("po_setting");
             newRPSetting["po_name"] = "DisplayServiceOnTop";
             newRPSetting["po_value"] = "YES";
-            Guid id = orgService.Create(newRPSetting);
+            orgService.Create(newRPSetting);
 
             _showToolbar = true;
             _success = true;

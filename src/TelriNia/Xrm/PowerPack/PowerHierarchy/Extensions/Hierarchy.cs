@@ -105,7 +105,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                     // For example, "PowerHierarchyabc|account" gives ["abc", "account"]. Input
                     // without a '|' throws IndexOutOfRangeException below and ends in the general
                     // catch.
-                    string[] strParamsArray = strParams.Substring("PowerHierarchy".Length).ToString().Split('|');
+                    string[] strParamsArray = strParams.Substring("PowerHierarchy".Length).Split('|');
 
                     powerHierarchy = pwr_hierarchy.GeneratePowerHierarchy(strParamsArray[0], strParamsArray[1]);
                 }
@@ -202,11 +202,10 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
             }
             else
             {
-                Exception everyOtherEx = ex;
-                strExMsg += everyOtherEx.Message;
+                strExMsg += ex.Message;
 
-                if (everyOtherEx.InnerException != null)
-                    strExMsg += @" The Exception Inner Message: " + everyOtherEx.InnerException.Message;
+                if (ex.InnerException != null)
+                    strExMsg += @" The Exception Inner Message: " + ex.InnerException.Message;
             }
             return strExMsg;
         }

@@ -257,7 +257,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                 if (!entStep.Attributes.ContainsKey("steps.sdkmessageprocessingstepid")) continue;
                 // Step ids come back as aliased values under the "steps" alias, so the raw value
                 // has to be unwrapped and cast to Guid.
-                Guid idStep = (Guid)((AliasedValue)entStep.GetAttributeValue<AliasedValue>("steps.sdkmessageprocessingstepid")).Value;
+                Guid idStep = (Guid)entStep.GetAttributeValue<AliasedValue>("steps.sdkmessageprocessingstepid").Value;
                 m_svc.Delete("sdkmessageprocessingstep", idStep);
             }
             //delete the plug-in assembly itself
