@@ -91,25 +91,25 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
             // query the most recent notes
             AddRequestForNotes(entityId, entityConfig, request);
 
-            var response2 = _service.Execute(request) as ExecuteMultipleResponse;
+            var executeMultipleResponse = _service.Execute(request) as ExecuteMultipleResponse;
             // A missing or empty response list is reported as a deployment problem rather than
             // thrown, so callers always get a RetrieveRecordResponse with Success false.
-            if (response2 == null || response2.Responses == null || response2.Responses.Count == 0 || response2.Responses[0] == null)
+            if (executeMultipleResponse == null || executeMultipleResponse.Responses == null || executeMultipleResponse.Responses.Count == 0 || executeMultipleResponse.Responses[0] == null)
             {
                 response.ErrorMessage = "Unable to process response from CRM.Please check if your instance has been deployed with Solution: RalroTec.";
                 return response;
             }
 
-            var response3 = response2.Responses[0];
+            var responseItem = executeMultipleResponse.Responses[0];
             // A fault on the record Retrieve ends processing before any notes are read, and
             // Success stays false.
-            if (response3.Fault != null)
+            if (responseItem.Fault != null)
             {
-                response.ErrorMessage = response3.Fault.Message;
+                response.ErrorMessage = responseItem.Fault.Message;
                 return response;
             }
 
-            var retrieveResponse = (RetrieveResponse)response3.Response;
+            var retrieveResponse = (RetrieveResponse)responseItem.Response;
             var entity = retrieveResponse.Entity;
             // Attributes with null values are not returned in the entity, so Contains is checked
             // before indexing. Such fields leave Subject, Regarding, Body or the label unset
@@ -140,7 +140,7 @@ namespace TelriNia.Xrm.PowerPack.ReadingPane
             }
 
             response.Success = true;
-            SetNotesInResponse(entityConfig, response2, response);
+            SetNotesInResponse(entityConfig, executeMultipleResponse, response);
             return response;
         }
 

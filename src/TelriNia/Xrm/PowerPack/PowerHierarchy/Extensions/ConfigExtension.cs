@@ -111,7 +111,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                 }
                 else if (strParams.StartsWith("SAVECONFIGGGG"))
                 {
-                    ExpandTree(pvdr);
+                    CreateDefaultSettings(pvdr);
                 }
                 else if (strParams.StartsWith("GETATTRIBUTESXX"))
                 {
@@ -174,7 +174,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
             return ToJSONString();
         }
 
-        private void ExpandTree(IServiceProvider prov)
+        private void CreateDefaultSettings(IServiceProvider prov)
         {
             IOrganizationServiceFactory f = (IOrganizationServiceFactory)prov.GetService(typeof(IOrganizationServiceFactory));
             IOrganizationService orgService = f.CreateOrganizationService(null);

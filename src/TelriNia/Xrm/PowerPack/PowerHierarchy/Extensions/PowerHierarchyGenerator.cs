@@ -71,7 +71,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                     // root's type. It has to exist before the tree is built, because
                     // GetParentRecordDetails reads it for every node.
                     this.relationshipArrayList = GenerateRelationArrayList(typeName);
-                    this._hierarchy = GetPowerHierarchyGenerator(ap[0], ap[1]);
+                    this._hierarchy = GetPowerHierarchy(ap[0], ap[1]);
                 }
             }
             catch (Exception ex)
@@ -120,7 +120,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
         /// <summary>
         /// Builds the hierarchy node of the top record and loads its sub hierarchies
         /// </summary>
-        private PowerHierarchy GetPowerHierarchyGenerator(string recordid, string typename)
+        private PowerHierarchy GetPowerHierarchy(string recordid, string typename)
         {
             // Type codes used throughout are 1 = incident, 2 = knowledgearticle and 3 = contact. A
             // typename matching none of the branches returns an empty node with no ID.
