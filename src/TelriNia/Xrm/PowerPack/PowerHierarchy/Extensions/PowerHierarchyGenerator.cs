@@ -144,8 +144,7 @@ namespace TelriNia.Xrm.PowerPack.PowerHierarchy.Extensions
                         }
                         result.ID = recordid;
                         result.TypeName = "incident";
-                        // Leaves Title unset when the case has no title, so DisplayName stays null
-                        // for that node.
+                        // A case with no title keeps the empty DisplayName it started with.
                         result.Type = 1;
                         if (hierarchyStartPointID.Equals(incidentguid))
                         {
